@@ -9,9 +9,9 @@ using System.Runtime.Serialization.Json;
 
 namespace bralevia.Core
 {
-    public class DataContractJsonSerializeHelper
+    public static class DataContractJsonSerializeHelper
     {
-        public static T DeserializeResponse<T>(byte[] rawJson) where T : class
+        public static T DeserializeResponse<T>(this byte[] rawJson) where T : class
         {
             var serializer = new DataContractJsonSerializer(typeof(T));
             using (var ms = new MemoryStream(rawJson, false))
