@@ -585,6 +585,11 @@ namespace bralevia.Core
             {
                 return false;
             }
+            catch (NotImplementedException)
+            {
+                // Mono has no running object table and throws this instead of COMException.
+                return false;
+            }
             finally
             {
                 if (outlook != null)

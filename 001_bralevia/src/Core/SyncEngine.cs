@@ -300,7 +300,7 @@ namespace bralevia.Core
                                 File.Copy(file, dstImgFile, true);
                                 
                                 // carry ETag stream
-                                var eTag = LoadETag(dstImgFile);
+                                var eTag = LoadETag(file);
                                 if (!string.IsNullOrWhiteSpace(eTag)) {
                                     SaveETag(dstImgFile, eTag);
                                 }
