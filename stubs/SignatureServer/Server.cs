@@ -16,7 +16,6 @@ using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Web;
 using TELLERA.Protocols.ClientApp.ClientAppAPI5;
 
 namespace SignatureServer
@@ -171,12 +170,16 @@ namespace SignatureServer
             string body;
             using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
                 body = reader.ReadToEnd();
-            var form = HttpUtility.ParseQueryString(body);
+            // Parsed here rather than with System.Web, which under Mono takes over the
+            // configuration of a process that hosts this server, such as the tests.
+            var form = new Dictionary<string, string> { { "grant_type", null }, { "refresh_token", "" }, { "domain_token", null }, { "email", null } };
+            foreach (var pair in body.Split('&').Select(p => p.Split(new[] { '=' }, 2)).Where(p => p.Length == 2))
+                form[Uri.UnescapeDataString(pair[0].Replace('+', ' '))] = Uri.UnescapeDataString(pair[1].Replace('+', ' '));
 
             UserData user;
             if (form["grant_type"] == "refresh_token")
             {
-                if (!_refreshTokens.TryGetValue(form["refresh_token"] ?? "", out user))
+                if (!_refreshTokens.TryGetValue(form["refresh_token"], out user))
                 {
                     ReplyText(ctx, 400, "The access code is unknown or has been used already.");
                     return;
@@ -281,7 +284,7 @@ namespace SignatureServer
             if (ctx.Request.Headers["If-None-Match"] == eTag)
                 Reply(ctx, 304, null, new byte[0]);
             else
-                Reply(ctx, 200, MimeMapping.GetMimeMapping(file), content);
+                Reply(ctx, 200, "image/" + Path.GetExtension(file).TrimStart('.').ToLowerInvariant(), content);
         }
 
         private static void ReplyJson<T>(HttpListenerContext ctx, T value)

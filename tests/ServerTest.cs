@@ -1,0 +1,53 @@
+/*
+ * Base of the tests: each test gets a fresh stand-in signature server on the address App.config
+ * names, serving the sample data, with the server's request lines caught in ServerOutput, and an
+ * empty token cache in User mode. Tests run one at a time, since they share the port, Mono's
+ * registry and the client's singletons.
+ */
+using System;
+using System.Configuration;
+using System.IO;
+using System.Reflection;
+using bralevia.Core;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace bralevia.Tests
+{
+    public abstract class ServerTest : IDisposable
+    {
+        protected readonly StringWriter ServerOutput = new StringWriter();
+        private readonly SignatureServer.Server _server;
+
+        protected ServerTest()
+        {
+            Log.Init();
+            Console.SetOut(ServerOutput);
+            _server = new SignatureServer.Server(new Uri(ConfigurationManager.AppSettings["ServiceBaseURL"]).Port,
+                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample"));
+            _server.Start();
+            SetRunMode(RunMode.User);
+        }
+
+        public virtual void Dispose()
+        {
+            _server.Stop();
+        }
+
+        protected void StopServer()
+        {
+            _server.Stop();
+        }
+
+        /// <summary>
+        /// Switches the run mode as the /ad switch would and empties the token cache.
+        /// </summary>
+        protected static void SetRunMode(RunMode mode)
+        {
+            typeof(Program).GetProperty("CurrentRunMode").SetValue(null, mode);
+            typeof(AuthorizationManager).GetMethod("ResetAuthCache", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(AuthorizationManager.Get, null);
+        }
+    }
+}
