@@ -59,6 +59,16 @@ namespace bralevia.Tests
         }
 
         [Fact]
+        public void OutlookDefaultProfileName_IsTheRegistryEmail()
+        {
+            const string outlook = @"HKEY_CURRENT_USER\SOFTWARE\Microsoft\Office\16.0\Outlook";
+            Registry.SetValue(outlook, "OutlookName", "Outlook");
+            Registry.SetValue(outlook, "DefaultProfile", "olaf@quarolio.example");
+
+            Assert.Equal("olaf@quarolio.example", RegistryADUtils.GetUserEmail());
+        }
+
+        [Fact]
         public void Directory_GivesMailThenSmtpProxyAddresses()
         {
             Assert.Equal(new[] { "anna@quarolio.example", "anna@quarolio.example", "a.novak@quarolio.example" },
