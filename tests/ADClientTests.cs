@@ -61,9 +61,8 @@ namespace bralevia.Tests
         [Fact]
         public void OutlookDefaultProfileName_IsTheRegistryEmail()
         {
-            const string outlook = @"HKEY_CURRENT_USER\SOFTWARE\Microsoft\Office\16.0\Outlook";
-            Registry.SetValue(outlook, "OutlookName", "Outlook");
-            Registry.SetValue(outlook, "DefaultProfile", "olaf@quarolio.example");
+            Registry.SetValue(Outlook, "OutlookName", "Outlook");
+            Registry.SetValue(Outlook, "DefaultProfile", "olaf@quarolio.example");
 
             Assert.Equal("olaf@quarolio.example", RegistryADUtils.GetUserEmail());
         }

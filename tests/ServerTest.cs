@@ -17,6 +17,9 @@ namespace bralevia.Tests
 {
     public abstract class ServerTest : IDisposable
     {
+        /// <summary>Where an installed Outlook 2016 keeps its name and default profile.</summary>
+        protected const string Outlook = @"HKEY_CURRENT_USER\SOFTWARE\Microsoft\Office\16.0\Outlook";
+
         protected readonly StringWriter ServerOutput = new StringWriter();
         private readonly SignatureServer.Server _server;
 

@@ -14,7 +14,6 @@ namespace bralevia.Tests
 {
     public class SyncTests : ServerTest
     {
-        private const string Outlook = @"HKEY_CURRENT_USER\SOFTWARE\Microsoft\Office\16.0\Outlook";
         private const string Account = Outlook + @"\Profiles\Outlook\9375CFF0413111d3B88A00104B2A6676\00000001";
 
         private static SyncEngine.SyncStatus Run(string accessToken, string syncAddress = null)
