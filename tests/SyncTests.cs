@@ -32,13 +32,21 @@ namespace bralevia.Tests
             return AuthorizationManager.Get.AccessToken;
         }
 
-        [Fact]
-        public void Sync_WritesSignaturesImagesAndDefaults_AndASecondSyncGets304()
+        /// <summary>
+        /// Sets up the Outlook profile with one account and returns the signature folder.
+        /// </summary>
+        private static string SignatureFolder()
         {
             Registry.SetValue(Outlook, "OutlookName", "Outlook");
             Registry.SetValue(Outlook, "DefaultProfile", "Outlook");
             Registry.SetValue(Account, "clsid", Guid.NewGuid().ToString("B"));
-            var folder = LegacyHelpers.FindSignaturePath();
+            return LegacyHelpers.FindSignaturePath();
+        }
+
+        [Fact]
+        public void Sync_WritesSignaturesImagesAndDefaults_AndASecondSyncGets304()
+        {
+            var folder = SignatureFolder();
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "old.htm"), "gone after a clean sync");
             var token = SignIn("ANNA-ACCESS-CODE");
@@ -60,6 +68,32 @@ namespace bralevia.Tests
             Assert.Contains("GET /images/logo.png -> 304", ServerOutput.ToString());
             Assert.Contains("GET /images/banner.png -> 304", ServerOutput.ToString());
             Assert.True(File.Exists(Path.Combine(folder, "logo.png")));
+        }
+
+        [Fact]
+        public void Sync_OfVmlSignaturesWithoutAnImageList_SavesThemAndTheDefaults()
+        {
+            StopServer();
+            var sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample");
+            var data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            var signatures = Directory.CreateDirectory(Path.Combine(data, "signatures")).FullName;
+            foreach (var file in Directory.GetFiles(Path.Combine(sample, "signatures")))
+                File.Copy(file, Path.Combine(signatures, Path.GetFileName(file)));
+            File.WriteAllText(Path.Combine(data, "server.json"),
+                File.ReadAllText(Path.Combine(sample, "server.json")).Replace("\"Images\"", "\"NoImages\""));
+            var server = new SignatureServer.Server(new Uri(ConfigurationManager.AppSettings["ServiceBaseURL"]).Port, data);
+            server.Start();
+            try
+            {
+                var folder = SignatureFolder();
+                Assert.Equal(SyncEngine.SyncResult.OK, Run(SignIn("ANNA-ACCESS-CODE")).Result);
+                Assert.Contains("anna@quarolio.example", File.ReadAllText(Path.Combine(folder, "Reply.htm"), Encoding.Unicode));
+                Assert.Equal(Encoding.Unicode.GetBytes("Reply\0"), Registry.GetValue(Account, "Reply-Forward Signature", null));
+            }
+            finally
+            {
+                server.Stop();
+            }
         }
 
         [Fact]

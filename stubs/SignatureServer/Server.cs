@@ -4,7 +4,8 @@
  * server.json lists the users with their access codes (the first refresh token of each), the
  * domain token, the sync period, the sync flags, the signatures and the images;
  * signatures/<Name>.htm and .txt hold each signature ({{email}} becomes the user's e-mail),
- * signatures/filelist.xml the VML file list, and images/ the image files.
+ * signatures/filelist.xml the VML file list, and images/ the image files. Without an Images
+ * list the sync reply carries no image list.
  * Usage: mono SignatureServer.exe <port> <data folder>
  */
 using System;
@@ -255,7 +256,7 @@ namespace SignatureServer
                         VMLFileList = _data.Vml ? fileList : null
                     };
                 }).ToList(),
-                images = _data.Images.Select(i => new ImageOutput
+                images = _data.Images?.Select(i => new ImageOutput
                 {
                     Url = imagesUrl + Uri.EscapeDataString(i.Name),
                     Name = i.Name,

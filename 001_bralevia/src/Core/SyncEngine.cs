@@ -527,8 +527,9 @@ namespace bralevia.Core
 
                     var vmlHtmlStr = sig.VMLHTML;
                     vmlHtmlStr = vmlHtmlStr.Replace("{{signature_filename}}", sig.Name);
-                    // always copy images of same size, update if needed
-                    foreach (var image in images)
+                    // always copy images of same size, update if needed; a reply without an
+                    // image list has none to copy
+                    foreach (var image in images ?? Enumerable.Empty<ImageOutput>())
                     {
                         string dstImgSrcFile = Path.Combine(_localPath, image.Name);
                         // Both checks are needed: the name must stay inside the signature folder,
