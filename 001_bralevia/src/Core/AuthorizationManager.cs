@@ -24,11 +24,12 @@ namespace bralevia.Core
         public static AuthorizationManager Get
         {
             // The instance is created on first read and every later read returns it, so all
-            // callers share one token cache.
+            // callers share one token cache; the lock keeps two first reads from creating two.
             get
             {
-                if (_instance == null)
-                    _instance = new AuthorizationManager();
+                lock (_instanceLock)
+                    if (_instance == null)
+                        _instance = new AuthorizationManager();
 
                 return _instance;
             }
@@ -309,6 +310,7 @@ namespace bralevia.Core
         }
 
         private static AuthorizationManager _instance;
+        private static readonly object _instanceLock = new object();
         private string   _accessToken;
 
         private DateTime? _accessTokenValidTillUtc;

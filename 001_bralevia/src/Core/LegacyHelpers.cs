@@ -602,7 +602,8 @@ namespace bralevia.Core
         /// <summary>
         /// Tries three routes in order and stops at the first success: the helper executable, an
         /// already running Word, then a newly created hidden Word. The helper route returns true
-        /// whenever the executable exists, so the Word routes run only when it is missing.
+        /// whenever the executable exists and runs, so the Word routes run only when it is
+        /// missing or cannot be started.
         /// </summary>
         private static bool UpdateDefaultSignatureRunning(string sigName, SignatureType sigType)
         {
@@ -622,8 +623,9 @@ namespace bralevia.Core
         }
 
         /// <summary>
-        /// Looks for bralevia_sigup.exe next to this assembly and returns false if it is absent.
-        /// The helper runs without a window, and its output and error text are copied into the log.
+        /// Looks for bralevia_sigup.exe next to this assembly and returns false if it is absent or
+        /// cannot be run. The helper runs without a window, and its output and error text are
+        /// copied into the log.
         /// </summary>
         private static bool UpdateSignatureInSeparateProcess(SignatureType sigType, string sigName)
         {
@@ -677,7 +679,7 @@ namespace bralevia.Core
 
             try
             {
-                var proc = new Process
+                using (var proc = new Process
                 {
                     StartInfo =
                     {
@@ -689,21 +691,24 @@ namespace bralevia.Core
                         WindowStyle = ProcessWindowStyle.Hidden,
                         CreateNoWindow = true
                     }
-                };
-                proc.Start();
-                // Output is read to the end before WaitForExit, so this call blocks until the
-                // helper closes its standard output.
-                Log.Info(proc.StandardOutput.ReadToEnd());
-                Log.Info(proc.StandardError.ReadToEnd());
-                proc.WaitForExit();
+                })
+                {
+                    proc.Start();
+                    // Output is read to the end before WaitForExit, so this call blocks until the
+                    // helper closes its standard output.
+                    Log.Info(proc.StandardOutput.ReadToEnd());
+                    Log.Info(proc.StandardError.ReadToEnd());
+                    proc.WaitForExit();
+                }
             }
             catch (Exception ex)
             {
+                // The helper could not be started or run, so the Word routes are tried instead.
                 Log.Info(ex.ToString());
+                return false;
             }
 
-            // Reached whether or not the process started or exited cleanly, since exceptions above
-            // are only logged.
+            // Reached whether or not the helper exited cleanly.
             return true;
         }
 
@@ -737,8 +742,16 @@ namespace bralevia.Core
                     // creating a new instance.
                     if (word != null)
                     {
-                        UpdateSignatureByWord(word, sigType, sigName);
-                        success = true;
+                        try
+                        {
+                            UpdateSignatureByWord(word, sigType, sigName);
+                            success = true;
+                        }
+                        finally
+                        {
+                            // Releases this reference only; the running Word stays as it was.
+                            Marshal.ReleaseComObject(word);
+                        }
                     }
                 }
                 catch (Exception ex)
