@@ -21,16 +21,24 @@ namespace bralevia.Tests
         protected const string Outlook = @"HKEY_CURRENT_USER\SOFTWARE\Microsoft\Office\16.0\Outlook";
 
         protected readonly StringWriter ServerOutput = new StringWriter();
-        private readonly SignatureServer.Server _server;
+        protected static readonly string Sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample");
+        private SignatureServer.Server _server;
 
         protected ServerTest()
         {
             Log.Init();
             Console.SetOut(ServerOutput);
-            _server = new SignatureServer.Server(new Uri(ConfigurationManager.AppSettings["ServiceBaseURL"]).Port,
-                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample"));
-            _server.Start();
+            StartServer(Sample);
             SetRunMode(RunMode.User);
+        }
+
+        /// <summary>
+        /// Starts the stand-in server on the given data folder.
+        /// </summary>
+        protected void StartServer(string dataPath)
+        {
+            _server = new SignatureServer.Server(new Uri(ConfigurationManager.AppSettings["ServiceBaseURL"]).Port, dataPath);
+            _server.Start();
         }
 
         public virtual void Dispose()

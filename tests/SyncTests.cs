@@ -74,26 +74,18 @@ namespace bralevia.Tests
         public void Sync_OfVmlSignaturesWithoutAnImageList_SavesThemAndTheDefaults()
         {
             StopServer();
-            var sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample");
             var data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
             var signatures = Directory.CreateDirectory(Path.Combine(data, "signatures")).FullName;
-            foreach (var file in Directory.GetFiles(Path.Combine(sample, "signatures")))
+            foreach (var file in Directory.GetFiles(Path.Combine(Sample, "signatures")))
                 File.Copy(file, Path.Combine(signatures, Path.GetFileName(file)));
             File.WriteAllText(Path.Combine(data, "server.json"),
-                File.ReadAllText(Path.Combine(sample, "server.json")).Replace("\"Images\"", "\"NoImages\""));
-            var server = new SignatureServer.Server(new Uri(ConfigurationManager.AppSettings["ServiceBaseURL"]).Port, data);
-            server.Start();
-            try
-            {
-                var folder = SignatureFolder();
-                Assert.Equal(SyncEngine.SyncResult.OK, Run(SignIn("ANNA-ACCESS-CODE")).Result);
-                Assert.Contains("anna@quarolio.example", File.ReadAllText(Path.Combine(folder, "Reply.htm"), Encoding.Unicode));
-                Assert.Equal(Encoding.Unicode.GetBytes("Reply\0"), Registry.GetValue(Account, "Reply-Forward Signature", null));
-            }
-            finally
-            {
-                server.Stop();
-            }
+                File.ReadAllText(Path.Combine(Sample, "server.json")).Replace("\"Images\"", "\"NoImages\""));
+            StartServer(data);
+            var folder = SignatureFolder();
+
+            Assert.Equal(SyncEngine.SyncResult.OK, Run(SignIn("ANNA-ACCESS-CODE")).Result);
+            Assert.Contains("anna@quarolio.example", File.ReadAllText(Path.Combine(folder, "Reply.htm"), Encoding.Unicode));
+            Assert.Equal(Encoding.Unicode.GetBytes("Reply\0"), Registry.GetValue(Account, "Reply-Forward Signature", null));
         }
 
         [Fact]
