@@ -1,6 +1,6 @@
 /*
  * STAND-IN for the Windows Credential Manager (advapi32 CredRead, CredWrite, CredFree), compiled
- * into the client in place of src/NativeCredentialStore.cs when it is not built on Windows. It
+ * into the client in place of bralevia/NativeCredentialStore.cs when it is not built on Windows. It
  * keeps each credential as one line of a file under the user's application data folder, so the
  * client's own CredentialManager code runs unchanged. Not a secure store.
  */
