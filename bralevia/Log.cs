@@ -21,7 +21,7 @@ namespace bralevia
 
          // MinimalLock holds the file open only during each write, letting other processes open it
          // between writes.
-         var bowFileLog = new log4net.Appender.RollingFileAppender
+         var fileAppender = new log4net.Appender.RollingFileAppender
          {
             AppendToFile = true,
             LockingModel = new log4net.Appender.FileAppender.MinimalLock()
@@ -36,27 +36,27 @@ namespace bralevia
             {
                Directory.CreateDirectory(quarolioAppData);
             }
-            bowFileLog.File = Path.Combine(quarolioAppData, "TELLERAAppLog.log");
+            fileAppender.File = Path.Combine(quarolioAppData, "TELLERAAppLog.log");
          }
          else
-            bowFileLog.File = "TELLERAAppLog.log";
+            fileAppender.File = "TELLERAAppLog.log";
 
          // Past 75KB the file is rolled to numbered backups, keeping at most 5, so about six files
          // of 75KB (roughly 450KB) exist at once; StaticLogFileName keeps live writes in the base
          // name.
-         bowFileLog.MaximumFileSize = "75KB";
-         bowFileLog.MaxSizeRollBackups = 5;
-         bowFileLog.RollingStyle = log4net.Appender.RollingFileAppender.RollingMode.Size;
-         bowFileLog.StaticLogFileName = true;
+         fileAppender.MaximumFileSize = "75KB";
+         fileAppender.MaxSizeRollBackups = 5;
+         fileAppender.RollingStyle = log4net.Appender.RollingFileAppender.RollingMode.Size;
+         fileAppender.StaticLogFileName = true;
 
-         var bowLayout = new log4net.Layout.PatternLayout();
-         bowLayout.ConversionPattern = "%date [%thread] %-5level - %message%newline";
+         var layout = new log4net.Layout.PatternLayout();
+         layout.ConversionPattern = "%date [%thread] %-5level - %message%newline";
          // Settings take effect only after ActivateOptions, which must precede Configure.
-         bowLayout.ActivateOptions();
+         layout.ActivateOptions();
 
-         bowFileLog.Layout = bowLayout;
-         bowFileLog.ActivateOptions();
-         log4net.Config.BasicConfigurator.Configure(bowFileLog);
+         fileAppender.Layout = layout;
+         fileAppender.ActivateOptions();
+         log4net.Config.BasicConfigurator.Configure(fileAppender);
 
          _log = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
       }
