@@ -31,7 +31,7 @@ namespace bralevia
       /// clicks place the caret; cleared on Leave.
       /// </summary>
       private bool _focused;
-      private OpState _opSate;
+      private OpState _opState;
 
       private IContainer components;
       private Button btnOK;
@@ -46,10 +46,10 @@ namespace bralevia
       /// </summary>
       private void ChangeState(OpState ops)
       {
-         _opSate = ops;
-         btnOK.Enabled = _opSate == OpState.Idle;
-         textInvitationCode.Enabled = _opSate == OpState.Idle;
-         pBar.Visible = _opSate == OpState.Active;
+         _opState = ops;
+         btnOK.Enabled = _opState == OpState.Idle;
+         textInvitationCode.Enabled = _opState == OpState.Idle;
+         pBar.Visible = _opState == OpState.Active;
       }
 
       public InviteForm()
