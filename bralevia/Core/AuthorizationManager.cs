@@ -224,10 +224,10 @@ namespace bralevia.Core
                         }
                         else
                         {
-                            var cachedlowCred = CredentialManager.ReadCredential(_sADCredAppName);
-                            if (cachedlowCred?.UserName != null)
+                            var cachedCredential = CredentialManager.ReadCredential(_sADCredAppName);
+                            if (cachedCredential?.UserName != null)
                             {
-                                email = cachedlowCred.UserName;
+                                email = cachedCredential.UserName;
                                 Log.Info("RefreshAuthorizationInfo: Fetched cached email: {0}", email);
                             }
                         }
@@ -249,11 +249,11 @@ namespace bralevia.Core
                     // The key is opened read-only with query rights. A missing key, a missing
                     // value or a blank value each raise QuarolioAuthFailedException, which the
                     // catch below logs while the cache stays empty.
-                    using (RegistryKey conditionalSubKey = Registry.LocalMachine.OpenSubKey(_sADConfigSubkey, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.QueryValues))
+                    using (RegistryKey adConfigKey = Registry.LocalMachine.OpenSubKey(_sADConfigSubkey, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.QueryValues))
                     {
-                        if (conditionalSubKey != null)
+                        if (adConfigKey != null)
                         {
-                            object data = conditionalSubKey.GetValue("DomainAuthToken");
+                            object data = adConfigKey.GetValue("DomainAuthToken");
                             if (data != null)
                             {
                                 if (!String.IsNullOrWhiteSpace(data.ToString()))
@@ -265,7 +265,7 @@ namespace bralevia.Core
                             }
                             else
                             {
-                                string[] names = conditionalSubKey.GetValueNames();
+                                string[] names = adConfigKey.GetValueNames();
                                 throw new QuarolioAuthFailedException("Registry value 'DomainAuthToken' of key '" + _sADConfigSubkey + "' is missing or not accessible. Existing values: '" + String.Join(":", names) + "'.");
                             }
                         }
