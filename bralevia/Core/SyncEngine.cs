@@ -232,7 +232,7 @@ namespace bralevia.Core
                                         throw new IOException(string.Format("Invalid image name \"{0}\"", img.Name));
 
                                     // check if file exists and has both standard and alternate data stream
-                                    if (File.Exists(fullImagePath) && (new FileInfo(fullImagePath)).AlternateDataStreamExists(ETAG_NTFS_STREAM_NAME)) {                                        
+                                    if (File.Exists(fullImagePath) && new FileInfo(fullImagePath).AlternateDataStreamExists(ETAG_NTFS_STREAM_NAME)) {                                        
                                         eTag = LoadETag(fullImagePath);
                                     }                                   
 
@@ -243,14 +243,14 @@ namespace bralevia.Core
                                 }                                
                                 catch (WebException webEx)
                                 {
-                                    HttpWebResponse resp2 = webEx.Response as HttpWebResponse;
+                                    HttpWebResponse imageResponse = webEx.Response as HttpWebResponse;
                                     // On 304 the existing file stays as it is and is protected
                                     // from cleanup. Any other failure leaves no new copy, and if
                                     // cleanup runs, the old file is deleted as well.
-                                    if (resp2 != null && resp2.StatusCode == HttpStatusCode.NotModified)
+                                    if (imageResponse != null && imageResponse.StatusCode == HttpStatusCode.NotModified)
                                     {                                        
                                         notModifiedList.Add(fullImagePath);
-                                        Log.Info("NotModified response for {0}", resp2.ResponseUri);
+                                        Log.Info("NotModified response for {0}", imageResponse.ResponseUri);
                                     }
                                     else
                                     {
@@ -552,23 +552,20 @@ namespace bralevia.Core
                             // ETag stream, or when the two stream info objects do not compare
                             // Equal; otherwise the existing copy is kept.
                             if (!File.Exists(dstImgFile) 
-                                    || !(dstImgInfo).AlternateDataStreamExists(ETAG_NTFS_STREAM_NAME) 
-                                    || !(srcImgInfo).AlternateDataStreamExists(ETAG_NTFS_STREAM_NAME) 
-                                    || !(dstImgInfo).GetAlternateDataStream(ETAG_NTFS_STREAM_NAME).Equals((srcImgInfo).GetAlternateDataStream(ETAG_NTFS_STREAM_NAME)))
+                                    || !dstImgInfo.AlternateDataStreamExists(ETAG_NTFS_STREAM_NAME) 
+                                    || !srcImgInfo.AlternateDataStreamExists(ETAG_NTFS_STREAM_NAME) 
+                                    || !dstImgInfo.GetAlternateDataStream(ETAG_NTFS_STREAM_NAME).Equals(srcImgInfo.GetAlternateDataStream(ETAG_NTFS_STREAM_NAME)))
                             {                                     
                                 File.Copy(dstImgSrcFile, dstImgFile, true);
                             }
                             if (image.Properties != null)
                             {
-                                // imgWidth receives the "height" property and imgHeight the
-                                // "width" property; the replacement below writes them in that same
-                                // pairing, so the height value ends up after "height:".
-                                string imgWidth = image.Properties.Where(p => p.Name == "height").Select(p => p.Value).FirstOrDefault();
-                                string imgHeight = image.Properties.Where(p => p.Name == "width").Select(p => p.Value).FirstOrDefault();
+                                string imgHeight = image.Properties.Where(p => p.Name == "height").Select(p => p.Value).FirstOrDefault();
+                                string imgWidth = image.Properties.Where(p => p.Name == "width").Select(p => p.Value).FirstOrDefault();
                                 // The size is computed, and the placeholder replaced, only when at
                                 // least one value is missing; when both are given, the placeholder
                                 // stays in the HTML.
-                                if (string.IsNullOrEmpty(imgWidth) || string.IsNullOrEmpty(imgHeight))
+                                if (string.IsNullOrEmpty(imgHeight) || string.IsNullOrEmpty(imgWidth))
                                 {
                                     Log.Info("Calculating size \"{0}\" ", dstImgFile);
                                     try
@@ -579,30 +576,30 @@ namespace bralevia.Core
                                             // Both missing: the copied file's pixel dimensions are
                                             // used, e.g. a 200x100 image gives height 100px and
                                             // width 200px.
-                                            if (string.IsNullOrEmpty(imgWidth) && string.IsNullOrEmpty(imgHeight))
+                                            if (string.IsNullOrEmpty(imgHeight) && string.IsNullOrEmpty(imgWidth))
                                             {
-                                                imgWidth = string.Format("{0}px", img.Height);
-                                                imgHeight = string.Format("{0}px", img.Width);
+                                                imgHeight = string.Format("{0}px", img.Height);
+                                                imgWidth = string.Format("{0}px", img.Width);
                                             }
-                                            else if (!string.IsNullOrEmpty(imgWidth))
+                                            else if (!string.IsNullOrEmpty(imgHeight))
                                             {
                                                 // Only the height is known: the width keeps the
                                                 // aspect ratio, e.g. "60px" on a 200x100 image gives
                                                 // 60*200/100 = "120px", formatted with at most two
                                                 // decimals.
-                                                decimal width;
-                                                string widthUnit;
-                                                ParseLength(imgWidth, out width, out widthUnit);
-                                                imgHeight = string.Format("{0:0.##}{1}", width * img.Width / img.Height, widthUnit);
-                                            }
-                                            else if (!string.IsNullOrEmpty(imgHeight))
-                                            {
-                                                // Only the width is known: e.g. "100px" on a 200x100
-                                                // image gives a height of 100*100/200 = "50px".
                                                 decimal height;
                                                 string heightUnit;
                                                 ParseLength(imgHeight, out height, out heightUnit);
-                                                imgWidth = string.Format("{0:0.##}{1}", height * img.Height / img.Width, heightUnit);
+                                                imgWidth = string.Format("{0:0.##}{1}", height * img.Width / img.Height, heightUnit);
+                                            }
+                                            else if (!string.IsNullOrEmpty(imgWidth))
+                                            {
+                                                // Only the width is known: e.g. "100px" on a 200x100
+                                                // image gives a height of 100*100/200 = "50px".
+                                                decimal width;
+                                                string widthUnit;
+                                                ParseLength(imgWidth, out width, out widthUnit);
+                                                imgHeight = string.Format("{0:0.##}{1}", width * img.Height / img.Width, widthUnit);
                                             }
                                         }
                                     }
@@ -613,7 +610,7 @@ namespace bralevia.Core
                                         // found, which may be empty.
                                         Log.Info("Error calculating size \"{0}\": {1} ", dstImgFile, e.Message);
                                     }
-                                    vmlHtmlStr = vmlHtmlStr.Replace("/*{{size:" + image.Name + "}}*/", "height: " + imgWidth +"; width: " + imgHeight + ";");
+                                    vmlHtmlStr = vmlHtmlStr.Replace("/*{{size:" + image.Name + "}}*/", "height: " + imgHeight +"; width: " + imgWidth + ";");
                                 }
                             }
                         }
