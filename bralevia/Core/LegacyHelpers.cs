@@ -376,16 +376,16 @@ namespace bralevia.Core
                 // Office XP keeps both names as strings in one MailSettings key, and sigType
                 // chooses the value name.
                 case OfficeVersion.MSOXP:
-                    string accXlt = @"Software\Microsoft\Office\10.0\Common\MailSettings";
-                    string keyXlt = (sigType == SignatureType.Default) ? "NewSignature" : "ReplySignature";
+                    string mailSettingsKey = @"Software\Microsoft\Office\10.0\Common\MailSettings";
+                    string mailSettingsValueName = (sigType == SignatureType.Default) ? "NewSignature" : "ReplySignature";
                     if (string.IsNullOrEmpty(sigName))
                     {
-                        RegUtils.DeleteRegValue(Registry.CurrentUser, accXlt, keyXlt);
+                        RegUtils.DeleteRegValue(Registry.CurrentUser, mailSettingsKey, mailSettingsValueName);
                         Log.Info("{0} signature deleted", sigType.ToString());
                     }
                     else
                     {
-                        RegUtils.SetRegValue<string>(Registry.CurrentUser, accXlt, keyXlt, sigName);
+                        RegUtils.SetRegValue<string>(Registry.CurrentUser, mailSettingsKey, mailSettingsValueName, sigName);
                         Log.Info("{0} signature set to {1}", sigType.ToString(), sigName);
                     }
                     break;
@@ -399,31 +399,31 @@ namespace bralevia.Core
                     // with X8, e.g. 26 becomes 0000001A). A subkey counts as an account only when
                     // its clsid value is non-empty. Gaps are skipped rather than ending the loop,
                     // and every account found gets the same change.
-                    for (int profileNumber = 1; profileNumber <= 250; ++profileNumber)
+                    for (int accountNumber = 1; accountNumber <= 250; ++accountNumber)
                     {
                         // Versions 2003 to 2010 keep profiles under Windows Messaging Subsystem,
                         // while 2013 and 2016 swap in their own Office\x.0\Outlook\Profiles
                         // template. {0} is the profile name and {1} the account number.
-                        var regOutlook = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Windows Messaging Subsystem\Profiles\{0}\9375CFF0413111d3B88A00104B2A6676\{1}";
+                        var accountKeyFormat = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Windows Messaging Subsystem\Profiles\{0}\9375CFF0413111d3B88A00104B2A6676\{1}";
                         if (ver == OfficeVersion.MSO2013)
                         {
-                            regOutlook = @"SOFTWARE\Microsoft\Office\15.0\Outlook\Profiles\{0}\9375CFF0413111d3B88A00104B2A6676\{1}";
+                            accountKeyFormat = @"SOFTWARE\Microsoft\Office\15.0\Outlook\Profiles\{0}\9375CFF0413111d3B88A00104B2A6676\{1}";
                         }
                         if (ver == OfficeVersion.MSO2016)
                         {
-                            regOutlook = @"SOFTWARE\Microsoft\Office\16.0\Outlook\Profiles\{0}\9375CFF0413111d3B88A00104B2A6676\{1}";
+                            accountKeyFormat = @"SOFTWARE\Microsoft\Office\16.0\Outlook\Profiles\{0}\9375CFF0413111d3B88A00104B2A6676\{1}";
                         }
 
-                        var regSignature = string.Format(regOutlook, profile, profileNumber.ToString("X8"));
-                        var accountGuid = RegUtils.GetRegValue<string>(Registry.CurrentUser, regSignature, "clsid");
-                        var sigReg = (sigType == SignatureType.Default ? "New Signature" : "Reply-Forward Signature");
+                        var accountKey = string.Format(accountKeyFormat, profile, accountNumber.ToString("X8"));
+                        var accountGuid = RegUtils.GetRegValue<string>(Registry.CurrentUser, accountKey, "clsid");
+                        var signatureValueName = (sigType == SignatureType.Default ? "New Signature" : "Reply-Forward Signature");
 
                         if (!string.IsNullOrEmpty(accountGuid))
                         {
-                            Log.Info("Account {0}", regSignature);
+                            Log.Info("Account {0}", accountKey);
                             if (string.IsNullOrEmpty(sigName))
                             {
-                                RegUtils.DeleteRegValue(Registry.CurrentUser, regSignature, sigReg);
+                                RegUtils.DeleteRegValue(Registry.CurrentUser, accountKey, signatureValueName);
                                 Log.Info("{0} signature deleted", sigType.ToString());
                             }
                             else
@@ -431,7 +431,7 @@ namespace bralevia.Core
                                 // Stored as binary UTF-16 with two zero bytes appended, e.g. "ab"
                                 // becomes 61 00 62 00 00 00, six bytes in all.
                                 var sigBytes = ToUnicodeBytes(sigName, 2);
-                                RegUtils.SetRegValue<byte[]>(Registry.CurrentUser, regSignature, sigReg, sigBytes);
+                                RegUtils.SetRegValue<byte[]>(Registry.CurrentUser, accountKey, signatureValueName, sigBytes);
                                 Log.Info("{0} signature set: {1}", sigType.ToString(), sigName);
                             }
                         }
@@ -827,7 +827,7 @@ namespace bralevia.Core
                             if (newProcess.ProcessName.Equals(ProcessName, StringComparison.OrdinalIgnoreCase))
                             {
                                 newWordProcesses.Add(newProcess.Id);
-                                Log.Info(String.Format("New {0} process {1}", ProcessName, newProcess.Id));
+                                Log.Info("New {0} process {1}", ProcessName, newProcess.Id);
                             }
                         }
                     }
@@ -881,9 +881,7 @@ namespace bralevia.Core
                 }
 
                 // Reached when the worker timed out, or when creation failed and left word null.
-                Log.Err(String.Format("Timeout during getting new Word.Application instance, {0}ms",
-                    30000
-                    ));
+                Log.Err("Timeout during getting new Word.Application instance, {0}ms", 30000);
             }
             catch (Exception ex)
             {
