@@ -32,12 +32,9 @@ namespace bralevia.Core
 
             ServerParams5 settings = null;
 
-            var apiBaseUrl = p.ServiceBaseURL;
-            var settingsUrl = p.SettingsAddress;
-
             try
             {
-                using ( WebClient wc = new WebClientFactory().Create(apiBaseUrl, p.AccessToken) )
+                using ( WebClient wc = new WebClientFactory().Create(p.ServiceBaseURL, p.AccessToken) )
                 {
                     // The callback is assigned on the process-wide ServicePointManager, so from
                     // here on it governs every HTTPS request in the process, not just this client.
@@ -48,7 +45,7 @@ namespace bralevia.Core
                     };
 
                     Log.Info("Getting data...");
-                    var data = wc.DownloadData(settingsUrl);
+                    var data = wc.DownloadData(p.SettingsAddress);
                     Log.Info("DONE getting data.");
 
                     var serializer = new DataContractJsonSerializer(typeof(JSONResult5));

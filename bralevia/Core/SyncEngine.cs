@@ -121,7 +121,6 @@ namespace bralevia.Core
             LegacyHelpers.DisableRoamingSignatures(true);
             _reportProgress(0);
             string serviceBaseUrl = p.ServiceBaseURL;          
-            string serviceSyncAddr = p.SyncAddress;
             Log.Info("Using urlService \"{0}\".", serviceBaseUrl);
 
             try
@@ -158,7 +157,7 @@ namespace bralevia.Core
 
                     // A failing HTTP status throws WebException here, which the outer catch maps
                     // to a SyncResult.
-                    var respData = client.UploadData(serviceSyncAddr, "POST", requestData);
+                    var respData = client.UploadData(p.SyncAddress, "POST", requestData);
 
                     Log.Info("DONE getting data.");
                     _reportProgress(50);
